@@ -51,6 +51,7 @@ internal class ConfigHandler : MonoBehaviour
 
     public static ConfigEntry<bool> preventBloodInOrbit;
     public static ConfigEntry<bool> preventBloodInCompanyMoons;
+    public static ConfigEntry<bool> preventDuplicateCubes;
 
     public static ConfigEntry<bool> killEugene;
     public static ConfigEntry<bool> mistressAlwaysKill;
@@ -342,6 +343,13 @@ internal class ConfigHandler : MonoBehaviour
             "Marrow Splitter - Prevent Blood in Company Moons",
             true,
             new ConfigDescription("If true, The Marrow Splitter cannot generate blood when at Company Moons (Including Gordion, Oxyde, and Galetry) since they could be revisited infinitely to charge it as much as you want.")
+        );
+
+        preventDuplicateCubes = config.Bind(
+            "Items",
+            "Prevent Duplicate Cubes",
+            true,
+            new ConfigDescription("If true, the compactor cannot make duplicate cubes.")
         );
 
         // A value of 0 disables the flare duration change rather than making the flare last zero

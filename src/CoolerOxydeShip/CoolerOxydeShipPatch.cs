@@ -377,10 +377,11 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             // The count scales with every entry after the first in allPlayerScripts. For example,
             // maskedMin 2, minMaskedPerPlayer 1 and four entries give minCount 2 + 1 × 3 = 5. The
             // max is clamped between minCount and maskedCap, and Next's exclusive bound gets +1 so
-            // that max is reachable.
+            // that max is reachable. The min is capped by maskedCap first, so a min above the cap
+            // cannot make the clamp throw.
             int extraMaskedMin = ConfigHandler.minMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count() - 1);
             int extraMaskedMax = ConfigHandler.maxMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count() - 1);
-            int minCount = ConfigHandler.maskedMin.Value + extraMaskedMin;
+            int minCount = Math.Min(ConfigHandler.maskedMin.Value + extraMaskedMin, ConfigHandler.maskedCap.Value);
             int maxCount = Math.Clamp(ConfigHandler.maskedMax.Value + extraMaskedMax, minCount, ConfigHandler.maskedCap.Value);
             int count = random.Next(minCount, maxCount + 1);
             Logger.LogDebug($"Ship spawning {count} Masked.");
@@ -437,6 +438,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
         /// </summary>
         public static void Postfix(GrabbableObject __instance)
         {
+            if (!ConfigHandler.muteShipOnTabletCollection.Value) return;
             if (__instance.itemProperties == null) return;
             if (__instance.itemProperties.itemName != "Oxyde Tablet") return;
             if (__instance.playerHeldBy == null) return;
@@ -1034,10 +1036,11 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             __state = ____increaseAmount;
 
             if (
-                StartOfRound.Instance.inShipPhase
-                || RoundManager.Instance?.currentLevel?.PlanetName?.Contains("Gordion") == true
-                || RoundManager.Instance?.currentLevel?.PlanetName?.Contains("Galetry") == true
-                || RoundManager.Instance?.currentLevel?.PlanetName?.Contains("Oxyde") == true
+                (ConfigHandler.preventBloodInOrbit.Value && StartOfRound.Instance.inShipPhase)
+                || (ConfigHandler.preventBloodInCompanyMoons.Value && (
+                    RoundManager.Instance?.currentLevel?.PlanetName?.Contains("Gordion") == true
+                    || RoundManager.Instance?.currentLevel?.PlanetName?.Contains("Galetry") == true
+                    || RoundManager.Instance?.currentLevel?.PlanetName?.Contains("Oxyde") == true))
             )
             {
                 ____increaseAmount = 0;

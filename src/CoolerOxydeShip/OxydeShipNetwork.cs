@@ -26,6 +26,8 @@ public static class OxydeShipNetwork
 
     public static LNetworkMessage<MistressKillMessage>? MistressKillBroadcast;
 
+    public static LNetworkMessage<DebtCollectorKillMessage>? DebtCollectorKillRequest;
+
     public static void Init()
     {
         MuteShipRequest = LNetworkMessage<MuteShipMessage>.Create(
@@ -45,6 +47,11 @@ public static class OxydeShipNetwork
         MistressKillBroadcast = LNetworkMessage<MistressKillMessage>.Create(
             "MistressRealKill",
             onClientReceived: OnMistressKillReceived
+        );
+
+        DebtCollectorKillRequest = LNetworkMessage<DebtCollectorKillMessage>.Create(
+            "OxydeDebtCollectorKill",
+            onServerReceived: OnDebtCollectorKillRequest
         );
     }
 
@@ -154,6 +161,23 @@ public static class OxydeShipNetwork
             }
         }
     }
+
+    public static void SendDebtCollectorKill(ulong playerId)
+    {
+        DebtCollectorKillRequest!.SendServer(new DebtCollectorKillMessage { playerId = playerId });
+    }
+
+    static void OnDebtCollectorKillRequest(DebtCollectorKillMessage message, ulong senderClientId)
+    {
+        foreach (var playerController in StartOfRound.Instance!.allPlayerScripts)
+        {
+            if (playerController.playerClientId == message.playerId)
+            {
+                CoolerOxydeShipPatch.RegisterDebtCollectorKill(playerController);
+                break;
+            }
+        }
+    }
 }
 
 public class MuteShipMessage
@@ -170,6 +194,11 @@ public class ShipPositionMessage
 }
 
 public class MistressKillMessage
+{
+    public ulong playerId;
+}
+
+public class DebtCollectorKillMessage
 {
     public ulong playerId;
 }
