@@ -5,6 +5,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using CodeRebirth;
+using CodeRebirth.src.Content.Enemies;
 using CodeRebirth.src.Content.Maps;
 using CodeRebirth.src.Content.Unlockables;
 using CodeRebirth.src.Util;
@@ -127,6 +128,71 @@ public abstract class World : IDisposable
         HashSet<ulong> before = spawned.Keys.ToHashSet();
         body();
         return spawned.Where(pair => !before.Contains(pair.Key)).Select(pair => pair.Value).ToList();
+    }
+
+    protected static Item ScrapType(string name, int minValue, int maxValue)
+    {
+        GrabbableObject prefab = Item(name);
+        prefab.itemProperties.minValue = minValue;
+        prefab.itemProperties.maxValue = maxValue;
+        prefab.itemProperties.verticalOffset = 0.25f;
+        prefab.itemProperties.spawnPrefab = prefab.gameObject;
+        return prefab.itemProperties;
+    }
+
+    protected static SpawnableEnemyWithRarity MaskedType() => new()
+    {
+        enemyType = new EnemyType { enemyName = "Masked", enemyPrefab = Networked<EnemyAI>("Masked").gameObject },
+        rarity = 1,
+    };
+
+    protected static AudioSource AlarmedShip(Vector3 position)
+    {
+        OxydeCrashingShip ship = Ship(position);
+        AudioSource alarm = new GameObject("ShipAlarm").AddComponent<AudioSource>();
+        alarm.transform.SetParent(ship.transform);
+        alarm.Play();
+        ship.NetworkObject.Spawn();
+        return alarm;
+    }
+
+    protected GrabbableObject Tablet(Vector3 position)
+    {
+        GrabbableObject tablet = Item("Oxyde Tablet", position: position);
+        tablet.playerHeldBy = Players[0];
+        return tablet;
+    }
+
+    protected static Merchant Merchant(out GrabbableObject onSale)
+    {
+        Merchant merchant = Networked<Merchant>("Merchant");
+        merchant.merchantAnimator = merchant.gameObject.AddComponent<Animator>();
+        merchant.bugleBoy = merchant.gameObject.AddComponent<BugleBoy>();
+        merchant.tipPad = merchant.gameObject.AddComponent<MerchantTipPad>();
+        merchant.PurchaseAnimation = new AnimationClip { length = 3f };
+        onSale = Item("Gold bar");
+        merchant.itemsOnSale[onSale] = 120;
+        return merchant;
+    }
+
+    protected RabbitMagician Rabbit(float nextTargetX)
+    {
+        RabbitMagician rabbit = Networked<RabbitMagician>("Rabbit Magician");
+        rabbit.targetPlayer = Players[1];
+        Players[2].transform.position = new Vector3(nextTargetX, 0f, 0f);
+        return rabbit;
+    }
+
+    protected static CompactorToby Compactor(params int[] values)
+    {
+        CompactorToby compactor = Networked<CompactorToby>("Compactor");
+        foreach (int value in values)
+        {
+            GrabbableObject item = Item("Gold bar", value);
+            item.transform.SetParent(compactor.transform);
+            item.NetworkObject.Spawn();
+        }
+        return compactor;
     }
 
     protected static float FlatDistance(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
