@@ -6,8 +6,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CodeRebirth.src.Content.Unlockables;
-using Dawn;
 using CodeRebirth.src.Util;
+using Dawn;
 using Dawn.Utils;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -238,9 +238,9 @@ namespace CodeRebirth.src.Content.Unlockables
             yield return new WaitForSeconds(fast ? 1f : 4f);
             GameObject cube = new("Compacted Cube");
             cube.transform.position = randomPosition;
-            cube.AddComponent<NetworkObject>();
+            NetworkObject networkObject = cube.AddComponent<NetworkObject>();
             cube.AddComponent<GrabbableObject>().scrapValue = value;
-            cube.GetComponent<NetworkObject>().Spawn();
+            networkObject.Spawn();
             compacting = false;
         }
     }
