@@ -169,10 +169,13 @@ public class RuleTests : World
         Assert.Same(Players[2], rabbit.targetPlayer);
     }
 
-    [Fact]
-    public void AFlareOffOxydeKeepsItsOwnDuration()
+    [Theory]
+    [InlineData("Experimentation", 20f)]
+    [InlineData("Oxyde", 0f)]
+    public void AFlareKeepsItsOwnDurationOffOxydeAndWhenTheOptionIsZero(string planet, float duration)
     {
-        Level.PlanetName = "Experimentation";
+        Level.PlanetName = planet;
+        ConfigHandler.oxydeFlareDuration.Value = duration;
         FlareController flare = Networked<FlareController>("Flare");
 
         flare.NetworkObject.Spawn();

@@ -683,13 +683,14 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
     internal static class FlaregunOxydeNerfPatch
     {
         /// <summary>
-        /// Applied only through the manual patch in Awake. On the server, on a level whose name
-        /// contains Oxyde, it overwrites the flare's private flareDuration field before
+        /// Applied only through the manual patch in Awake. When the option is above 0, on the server,
+        /// on a level whose name contains Oxyde, it overwrites the flare's private flareDuration field before
         /// OnNetworkSpawn reads it. The field is found by reflection, so if the type has no such
         /// field, nothing happens.
         /// </summary>
         internal static void Prefix(object __instance)
         {
+            if (ConfigHandler.oxydeFlareDuration.Value <= 0f) return;
             if (!NetworkManager.Singleton.IsServer) return;
             if (RoundManager.Instance?.currentLevel?.PlanetName?.Contains("Oxyde") != true) return;
 
