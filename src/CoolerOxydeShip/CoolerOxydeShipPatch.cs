@@ -683,10 +683,10 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
     internal static class FlaregunOxydeNerfPatch
     {
         /// <summary>
-        /// Applied only through the manual patch in Awake. When the option is above 0, on the server,
-        /// on a level whose name contains Oxyde, it overwrites the flare's private flareDuration field before
-        /// OnNetworkSpawn reads it. The field is found by reflection, so if the type has no such
-        /// field, nothing happens.
+        /// Applied only through the manual patch in Awake. When the option is above 0, on the
+        /// server, on a level whose name contains Oxyde, it overwrites the flare's private
+        /// flareDuration field before OnNetworkSpawn reads it. The field is found by reflection, so
+        /// if the type has no such field, nothing happens.
         /// </summary>
         internal static void Prefix(object __instance)
         {
