@@ -116,6 +116,7 @@ namespace GameNetcodeStuff
         {
             if (isPlayerDead) return;
             isPlayerDead = true;
+            isPlayerControlled = false;
             this.causeOfDeath = causeOfDeath;
         }
     }

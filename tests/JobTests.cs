@@ -7,6 +7,7 @@ using CodeRebirth.src.Content.Items;
 using CodeRebirth.src.Content.Maps;
 using CodeRebirth.src.Content.Unlockables;
 using Dawn;
+using GameNetcodeStuff;
 using HarmonyLib;
 using LethalThings.MonoBehaviours;
 using Unity.Netcode;
@@ -55,12 +56,18 @@ public class JobTests : World
         Assert.Contains("# Acceptable value range: From 0 to 100\nChance to Despawn = 33", text);
     }
 
-    [Fact]
-    public void Job02_ServerParksTheShipSharesItsSpotAndCrashesAfterTheSeededWait()
+    [Theory]
+    [InlineData(true, 1)]
+    [InlineData(false, 2)]
+    public void Job02_ServerParksTheShipSharesItsSpotAndCrashesAfterTheSeededWait(bool locked, int draw)
     {
-        LockOxyde();
+        if (locked) LockOxyde();
+        ConfigHandler.chanceToDespawn.Value = 0f;
         OxydeCrashingShip ship = Ship(new Vector3(10f, 0f, 20f));
-        float wait = Mathf.Lerp(180f, 360f, (float)new System.Random(Round.randomMapSeed).NextDouble());
+        System.Random random = new(Round.randomMapSeed);
+        double roll = 0;
+        for (int i = 0; i < draw; i++) roll = random.NextDouble();
+        float wait = Mathf.Lerp(180f, 360f, (float)roll);
 
         ship.NetworkObject.Spawn();
 
@@ -95,9 +102,12 @@ public class JobTests : World
         });
     }
 
-    [Fact]
-    public void Job04_ImpactSpawnsMaskedFromMinMaxAndPerPlayerExtraOnTheRing()
+    [Theory]
+    [InlineData(4, 5)]
+    [InlineData(2, 3)]
+    public void Job04_ImpactSpawnsMaskedFromMinMaxAndPerPlayerExtraOnTheRing(int connected, int expected)
     {
+        foreach (PlayerControllerB slot in Players.Skip(connected)) slot.isPlayerControlled = false;
         Level.Enemies.Add(MaskedType());
         ConfigHandler.shouldSpawnScrap.Value = false;
         ConfigHandler.maskedMin.Value = 2;
@@ -107,7 +117,7 @@ public class JobTests : World
 
         List<NetworkObject> masked = SpawnedBy(ship.OnImpact);
 
-        Assert.Equal(5, masked.Count);
+        Assert.Equal(expected, masked.Count);
         Assert.All(masked, enemy =>
         {
             Assert.Equal(0f, enemy.transform.position.y);

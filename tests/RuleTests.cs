@@ -5,6 +5,7 @@ using CodeRebirth.src.Content.Enemies;
 using CodeRebirth.src.Content.Items;
 using CodeRebirth.src.Content.Maps;
 using CodeRebirth.src.Content.Unlockables;
+using GameNetcodeStuff;
 using LethalThings.MonoBehaviours;
 using Unity.Netcode;
 using UnityEngine;
@@ -119,13 +120,15 @@ public class RuleTests : World
     }
 
     [Theory]
-    [InlineData(true, 100)]
-    [InlineData(false, 100 - 4 * 2)]
-    public void AWipeAddsDebtOnlyWithoutNoExtraDebtOnWipe(bool noExtraDebtOnWipe, int expected)
+    [InlineData(true, 4, 100)]
+    [InlineData(false, 4, 100 - 4 * 2)]
+    [InlineData(true, 2, 100 - 2 * 2)]
+    public void AWipeAddsDebtOnlyWithoutNoExtraDebtOnWipe(bool noExtraDebtOnWipe, int dead, int expected)
     {
         ConfigHandler.noExtraDebtOnWipe.Value = noExtraDebtOnWipe;
+        foreach (PlayerControllerB player in Players.Take(dead)) player.KillPlayer(Vector3.zero);
 
-        Money.CalculateCoinPenalty(4);
+        Money.CalculateCoinPenalty(dead);
 
         Assert.Equal(expected, Money.money);
     }

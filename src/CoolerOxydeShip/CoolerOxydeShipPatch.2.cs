@@ -66,6 +66,7 @@ namespace CoolerOxydeShip
             private static bool Prefix(OxydeCrashingShip __instance)
             {
                 var despawn = false;
+                var random = new Random(StartOfRound.Instance.randomMapSeed);
                 // Despawn is true when Oxyde has no moon entry, when its purchase check returns
                 // Success, or when it returns Hidden. If the lookup fails, the || short-circuits,
                 // so the null moon info is never read.
@@ -81,7 +82,7 @@ namespace CoolerOxydeShip
                     // The roll is seeded from the map seed, so a given seed always keeps or always
                     // despawns the ship. It runs only on the server, and Despawn removes the ship
                     // for every client.
-                    if (despawn && new Random(StartOfRound.Instance.randomMapSeed).NextDouble() * 100 <
+                    if (despawn && random.NextDouble() * 100 <
                         ConfigHandler.chanceToDespawn.Value)
                     {
                         __instance.NetworkObject.Despawn();
@@ -106,13 +107,13 @@ namespace CoolerOxydeShip
                 // Returning false on clients as well means the original OnNetworkSpawn never runs
                 // on any peer.
                 if (!__instance.IsServer) return false;
-                // The wait is a point between shipWaitTimeMin and shipWaitTimeMax. For example,
-                // min 30, max 90 and a draw of 0.25 give 45.
+                // The wait is a point between shipWaitTimeMin and shipWaitTimeMax, from the draw
+                // after the despawn roll when that ran. For example, min 30, max 90 and a draw of
+                // 0.25 give 45.
                 __instance.StartCoroutine(__instance.WaitToDoYourThing(ultimateShipPos,
                     Mathf.Lerp(
                         ConfigHandler.shipWaitTimeMin.Value,
-                        ConfigHandler.shipWaitTimeMax.Value, (float)new Random(
-                            StartOfRound.Instance.randomMapSeed).NextDouble())));
+                        ConfigHandler.shipWaitTimeMax.Value, (float)random.NextDouble())));
 
                 Logger.LogDebug($"Ship spawned at {ultimateShipPos}");
 
@@ -131,7 +132,7 @@ namespace CoolerOxydeShip
                 var currentPos = __instance.transform.position;
                 // A ship that never went through the spawn prefix has no stored target, so its
                 // current position is used instead.
-                var targetPos = TargetPositions.TryGetValue(__instance, out var stored) ? stored : currentPos;
+                var targetPos = TargetPositions.Remove(__instance, out var stored) ? stored : currentPos;
                 Logger.LogDebug($"Ship crashed at {currentPos}");
 
                 Logger.LogDebug($"Ship target was {targetPos}");
@@ -315,11 +316,11 @@ namespace CoolerOxydeShip
                     StartOfRound.Instance.allPlayerScripts.Count(p => p.isPlayerControlled || p.isPlayerDead) - 1;
                 var minMasked = ConfigHandler.minMaskedPerPlayer.Value * joinedPlayers;
                 var maxMasked = ConfigHandler.maxMaskedPerPlayer.Value * joinedPlayers;
-                var min = ConfigHandler.maskedMin.Value +
-                          minMasked;
+                var min = Math.Min(ConfigHandler.maskedMin.Value +
+                          minMasked, ConfigHandler.maskedCap.Value);
                 // Example: maskedMin 1 with 1 per player and 3 extra players gives min 4.
                 // maskedMax 2 with 2 per player gives 8, which a cap of 6 cuts to 6, so 4 to 6
-                // spawn. Math.Clamp throws if maskedCap is below min.
+                // spawn. The min is capped by maskedCap first, so Math.Clamp cannot throw.
                 var max = Math.Clamp(ConfigHandler.maskedMax.Value +
                                      maxMasked, min,
                     ConfigHandler.maskedCap.Value);
@@ -460,9 +461,10 @@ namespace CoolerOxydeShip
                 if (!NetworkManager.Singleton.IsServer) return;
                 if (playersDead <= 0) return;
 
-                var totalPlayers = StartOfRound.Instance.allPlayerScripts.Count(x => x.isPlayerControlled);
-                // A full wipe, where the dead are at least the controlled players, can skip the
-                // extra charge.
+                var totalPlayers =
+                    StartOfRound.Instance.allPlayerScripts.Count(x => x.isPlayerControlled || x.isPlayerDead);
+                // A full wipe, where the dead are at least the living and dead players, can skip
+                // the extra charge.
                 if (playersDead >= totalPlayers && ConfigHandler.noExtraDebtOnWipe.Value) return;
 
                 // Players already killed by the Debt Collector are subtracted so they are not

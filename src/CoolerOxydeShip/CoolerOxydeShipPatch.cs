@@ -119,13 +119,14 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 noWeather = true;
             }
             
+            System.Random random = new System.Random(StartOfRound.Instance.randomMapSeed);
             if (__instance.IsServer)
             {
                 // Seeded with the map seed, so every round on the same seed gives the same roll.
                 // For example, with chanceToDespawn at 25 the ship is removed only if the first
                 // draw times 100 is below 25. Only the server rolls, and Despawn(true) also
                 // destroys the object.
-                if (noWeather && new System.Random(StartOfRound.Instance.randomMapSeed).NextDouble() * 100 < ConfigHandler.chanceToDespawn.Value)
+                if (noWeather && random.NextDouble() * 100 < ConfigHandler.chanceToDespawn.Value)
                 {
                     __instance.NetworkObject.Despawn(true);
                     return false;
@@ -147,11 +148,11 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             __instance.transform.position = new Vector3(9999f, 9999f, 9999f);
             if (!__instance.IsServer) return false;
             
-            // The delay is lerped between the min and max wait times. The lerp factor is the first
-            // draw of a generator seeded with the map seed, the same value the despawn roll above
-            // uses. For example, with min 10, max 30 and a draw of 0.25, the crash coroutine
+            // The delay is lerped between the min and max wait times. The lerp factor is the next
+            // draw of the generator seeded with the map seed, after the despawn roll above when
+            // that ran. For example, with min 10, max 30 and a draw of 0.25, the crash coroutine
             // starts after 15 seconds, aimed at the original position.
-            __instance.StartCoroutine(__instance.WaitToDoYourThing(original, Mathf.Lerp(ConfigHandler.shipWaitTimeMin.Value, ConfigHandler.shipWaitTimeMax.Value, (float) new System.Random(StartOfRound.Instance.randomMapSeed).NextDouble())));
+            __instance.StartCoroutine(__instance.WaitToDoYourThing(original, Mathf.Lerp(ConfigHandler.shipWaitTimeMin.Value, ConfigHandler.shipWaitTimeMax.Value, (float) random.NextDouble())));
             Logger.LogDebug($"Ship spawned at {original}");
             return false;
         }
@@ -167,7 +168,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             Vector3 crashedPos = __instance.transform.position;
             Vector3 targetPos;
             
-            if (TargetPositions.TryGetValue(__instance, out Vector3 target))
+            if (TargetPositions.Remove(__instance, out Vector3 target))
             {
                 targetPos = target;
             }
@@ -374,13 +375,13 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             }
             
             System.Random random = new System.Random(StartOfRound.Instance.randomMapSeed);
-            // The count scales with every entry after the first in allPlayerScripts. For example,
-            // maskedMin 2, minMaskedPerPlayer 1 and four entries give minCount 2 + 1 × 3 = 5. The
+            // The count scales with every living or dead player after the first. For example,
+            // maskedMin 2, minMaskedPerPlayer 1 and four players give minCount 2 + 1 × 3 = 5. The
             // max is clamped between minCount and maskedCap, and Next's exclusive bound gets +1 so
             // that max is reachable. The min is capped by maskedCap first, so a min above the cap
             // cannot make the clamp throw.
-            int extraMaskedMin = ConfigHandler.minMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count() - 1);
-            int extraMaskedMax = ConfigHandler.maxMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count() - 1);
+            int extraMaskedMin = ConfigHandler.minMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count(p => p.isPlayerControlled || p.isPlayerDead) - 1);
+            int extraMaskedMax = ConfigHandler.maxMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count(p => p.isPlayerControlled || p.isPlayerDead) - 1);
             int minCount = Math.Min(ConfigHandler.maskedMin.Value + extraMaskedMin, ConfigHandler.maskedCap.Value);
             int maxCount = Math.Clamp(ConfigHandler.maskedMax.Value + extraMaskedMax, minCount, ConfigHandler.maskedCap.Value);
             int count = random.Next(minCount, maxCount + 1);
@@ -517,7 +518,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             if (!NetworkManager.Singleton.IsServer) return;
             if (playersDead <= 0) return;
 
-            int totalPlayers = StartOfRound.Instance.allPlayerScripts.Count(x => x.isPlayerControlled);
+            int totalPlayers = StartOfRound.Instance.allPlayerScripts.Count(x => x.isPlayerControlled || x.isPlayerDead);
 
             if (playersDead >= totalPlayers && ConfigHandler.noExtraDebtOnWipe.Value)
                 return;

@@ -66,9 +66,11 @@ public static class OxydeShipNetwork
         // Only the server relays a request, so each client stops the alarm once, on the broadcast.
         MuteShipBroadcast!.SendClients(
             message,
-            NetworkManager.Singleton.ConnectedClientsIds.ToArray()
+            NetworkManager.Singleton.ConnectedClientsIds
+                .Where(id => id != NetworkManager.Singleton.LocalClientId)
+                .ToArray()
         );
-        // The host applies the mute itself right away, after relaying it to every connected
+        // The host applies the mute itself right away, after relaying it to every other connected
         // client.
         OnMuteShipReceived(message);
     }
@@ -134,9 +136,12 @@ public static class OxydeShipNetwork
             return;
         MistressKillBroadcast!.SendClients(
             new MistressKillMessage { playerId = playerId },
-            NetworkManager.Singleton.ConnectedClientsIds.ToArray()
+            NetworkManager.Singleton.ConnectedClientsIds
+                .Where(id => id != NetworkManager.Singleton.LocalClientId)
+                .ToArray()
         );
-        // The host also runs the handler locally, so it can act when it is the target itself.
+        // The host, left out of the broadcast, runs the handler locally, so it can act when it is
+        // the target itself.
         OnMistressKillReceived(new MistressKillMessage { playerId = playerId });
     }
 

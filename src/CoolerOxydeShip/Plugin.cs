@@ -140,6 +140,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 oxydeUnlocked = true;
             }
             
+            var random = new System.Random(StartOfRound.Instance.randomMapSeed);
             if (__instance.IsServer)
             {
                 
@@ -147,7 +148,6 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 {
                     // Seeded from randomMapSeed, so every run on the same map seed makes the same
                     // despawn decision.
-                    var random = new System.Random(StartOfRound.Instance.randomMapSeed);
                     double chance = random.NextDouble() * 100.0;
 
                     // chance is in [0, 100), so a config value of 0 never despawns and 100 always
@@ -169,7 +169,8 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             if (__instance.IsServer)
             {
                 // Server-side record keyed by ship instance, read back in the OnImpact postfix to
-                // centre loot and Masked on the target. Entries are never removed here.
+                // centre loot and Masked on the target. The postfix removes the entry as it reads
+                // it.
                 TargetPositions[__instance] = thisTargetDestination;
 
                 // Sends the target to clients before the move below, so the tablet patch can
@@ -186,10 +187,10 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
 
             
             
-            // The delay is a lerp between the min and max wait times using a fresh generator on
-            // the same seed. With defaults 180 and 360 and a roll of 0.5, it waits 270 s. Because
-            // the seed matches the despawn roll, the delay matches that roll's first draw.
-            __instance.StartCoroutine(__instance.WaitToDoYourThing(thisTargetDestination, Mathf.Lerp(ConfigHandler.shipWaitTimeMin.Value, ConfigHandler.shipWaitTimeMax.Value, (float)new System.Random(StartOfRound.Instance.randomMapSeed).NextDouble())));
+            // The delay is a lerp between the min and max wait times using the generator's next
+            // draw, after the despawn roll when that ran. With defaults 180 and 360 and a roll of
+            // 0.5, it waits 270 s.
+            __instance.StartCoroutine(__instance.WaitToDoYourThing(thisTargetDestination, Mathf.Lerp(ConfigHandler.shipWaitTimeMin.Value, ConfigHandler.shipWaitTimeMax.Value, (float)random.NextDouble())));
             Logger.LogDebug($"Ship spawned at {thisTargetDestination}");
 
             return false;
@@ -212,7 +213,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
 
             // Uses the stored spawn target rather than the current transform, so drops surround
             // the intended site.
-            if (TargetPositions.TryGetValue(__instance, out var storedTarget))
+            if (TargetPositions.Remove(__instance, out var storedTarget))
             {
                 thisTargetDestination = storedTarget;
             }
@@ -554,9 +555,9 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             // A zero or negative count adds no debt.
             if (playersDead <= 0) return;
 
-            // A wipe is counted when deaths reach the number of controlled players. With the
+            // A wipe is counted when deaths reach the number of living and dead players. With the
             // option set, it is left to the base penalty so the debt is not applied twice.
-            if (playersDead >= StartOfRound.Instance.allPlayerScripts.Count(x => x.isPlayerControlled) && ConfigHandler.noExtraDebtOnWipe.Value) return;
+            if (playersDead >= StartOfRound.Instance.allPlayerScripts.Count(x => x.isPlayerControlled || x.isPlayerDead) && ConfigHandler.noExtraDebtOnWipe.Value) return;
 
             // Example: 3 dead at 2 per player removes 6 more through RemoveMoney.
             __instance.RemoveMoney(playersDead * ConfigHandler.penaltyPerPlayer.Value);
