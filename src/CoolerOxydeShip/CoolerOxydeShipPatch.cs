@@ -380,8 +380,9 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             // max is clamped between minCount and maskedCap, and Next's exclusive bound gets +1 so
             // that max is reachable. The min is capped by maskedCap first, so a min above the cap
             // cannot make the clamp throw.
-            int extraMaskedMin = ConfigHandler.minMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count(p => p.isPlayerControlled || p.isPlayerDead) - 1);
-            int extraMaskedMax = ConfigHandler.maxMaskedPerPlayer.Value * (StartOfRound.Instance.allPlayerScripts.Count(p => p.isPlayerControlled || p.isPlayerDead) - 1);
+            int joinedPlayers = StartOfRound.Instance.allPlayerScripts.Count(p => p.isPlayerControlled || p.isPlayerDead) - 1;
+            int extraMaskedMin = ConfigHandler.minMaskedPerPlayer.Value * joinedPlayers;
+            int extraMaskedMax = ConfigHandler.maxMaskedPerPlayer.Value * joinedPlayers;
             int minCount = Math.Min(ConfigHandler.maskedMin.Value + extraMaskedMin, ConfigHandler.maskedCap.Value);
             int maxCount = Math.Clamp(ConfigHandler.maskedMax.Value + extraMaskedMax, minCount, ConfigHandler.maskedCap.Value);
             int count = random.Next(minCount, maxCount + 1);
