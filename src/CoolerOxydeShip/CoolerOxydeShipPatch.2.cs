@@ -65,24 +65,24 @@ namespace CoolerOxydeShip
             [HarmonyPrefix]
             private static bool Prefix(OxydeCrashingShip __instance)
             {
-                var despawn = false;
+                var oxydeUnlocked = false;
                 var random = new Random(StartOfRound.Instance.randomMapSeed);
-                // Despawn is true when Oxyde has no moon entry, when its purchase check returns
-                // Success, or when it returns Hidden. If the lookup fails, the || short-circuits,
-                // so the null moon info is never read.
+                // Oxyde counts as unlocked when it has no moon entry, when its purchase check
+                // returns Success, or when it returns Hidden. If the lookup fails, the ||
+                // short-circuits, so the null moon info is never read.
                 if (!(LethalContent.Moons.TryGetValue(CodeRebirthMoonKeys.Oxyde, out var dawnMoonInfo) &&
                       dawnMoonInfo.DawnPurchaseInfo.PurchasePredicate.CanPurchase() !=
                       TerminalPurchaseResult.Success()) ||
                     dawnMoonInfo.DawnPurchaseInfo.PurchasePredicate.CanPurchase() ==
                     TerminalPurchaseResult.Hidden())
-                    despawn = true;
+                    oxydeUnlocked = true;
 
                 if (__instance.IsServer)
                 {
                     // The roll is seeded from the map seed, so a given seed always keeps or always
                     // despawns the ship. It runs only on the server, and Despawn removes the ship
                     // for every client.
-                    if (despawn && random.NextDouble() * 100 <
+                    if (oxydeUnlocked && random.NextDouble() * 100 <
                         ConfigHandler.chanceToDespawn.Value)
                     {
                         __instance.NetworkObject.Despawn();
@@ -136,7 +136,7 @@ namespace CoolerOxydeShip
                 Logger.LogDebug($"Ship crashed at {currentPos}");
 
                 Logger.LogDebug($"Ship target was {targetPos}");
-                var despawn = false;
+                var oxydeUnlocked = false;
                 // Same condition as in the spawn prefix. When true, scrap and Masked spawn even if
                 // the matching first-crash options are off.
                 if (!(LethalContent.Moons.TryGetValue(CodeRebirthMoonKeys.Oxyde, out var dawnMoonInfo) &&
@@ -144,14 +144,14 @@ namespace CoolerOxydeShip
                       TerminalPurchaseResult.Success()) ||
                     dawnMoonInfo.DawnPurchaseInfo.PurchasePredicate.CanPurchase() ==
                     TerminalPurchaseResult.Hidden())
-                    despawn = true;
+                    oxydeUnlocked = true;
 
                 if (ConfigHandler.shouldSpawnScrap.Value &&
-                    (despawn || ConfigHandler.shouldSpawnScrapOnFirstCrash.Value))
+                    (oxydeUnlocked || ConfigHandler.shouldSpawnScrapOnFirstCrash.Value))
                     SpawnLevelScrap(targetPos);
 
                 if (ConfigHandler.shouldSpawnMasked.Value &&
-                    (despawn || ConfigHandler.shouldSpawnMaskedOnFirstCrash.Value))
+                    (oxydeUnlocked || ConfigHandler.shouldSpawnMaskedOnFirstCrash.Value))
                     SpawnMasked(targetPos);
             }
 

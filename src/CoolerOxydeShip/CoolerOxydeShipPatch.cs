@@ -104,7 +104,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
         [HarmonyPrefix]
         private static bool Prefix(OxydeCrashingShip __instance)
         {
-            bool noWeather = false;
+            bool oxydeUnlocked = false;
             
             // The flag is set when the moon entry is missing, when its purchase check returns
             // Success, or when it returns Hidden. If TryGetValue fails, the left operand is
@@ -116,7 +116,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 info.DawnPurchaseInfo.PurchasePredicate.CanPurchase() == TerminalPurchaseResult.Hidden()
             )
             {
-                noWeather = true;
+                oxydeUnlocked = true;
             }
             
             System.Random random = new System.Random(StartOfRound.Instance.randomMapSeed);
@@ -126,7 +126,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 // For example, with chanceToDespawn at 25 the ship is removed only if the first
                 // draw times 100 is below 25. Only the server rolls, and Despawn(true) also
                 // destroys the object.
-                if (noWeather && random.NextDouble() * 100 < ConfigHandler.chanceToDespawn.Value)
+                if (oxydeUnlocked && random.NextDouble() * 100 < ConfigHandler.chanceToDespawn.Value)
                 {
                     __instance.NetworkObject.Despawn(true);
                     return false;
@@ -179,7 +179,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             Logger.LogDebug($"Ship crashed at {crashedPos}");
             Logger.LogDebug($"Ship target was {targetPos}");
             
-            bool noWeather = false;
+            bool oxydeUnlocked = false;
 
             // Same condition as in the spawn prefix: true when the moon entry is missing, or when
             // its purchase check returns Success or Hidden.
@@ -190,14 +190,14 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 info.DawnPurchaseInfo.PurchasePredicate.CanPurchase() == TerminalPurchaseResult.Hidden()
             )
             {
-                noWeather = true;
+                oxydeUnlocked = true;
             }
             
             // Scrap spawns when scrap is enabled and either the flag above is set or the
             // first-crash option allows it.
             if (ConfigHandler.shouldSpawnScrap.Value)
             {
-                if (noWeather || ConfigHandler.shouldSpawnScrapOnFirstCrash.Value)
+                if (oxydeUnlocked || ConfigHandler.shouldSpawnScrapOnFirstCrash.Value)
                 {
                     SpawnLevelScrap(targetPos);
                 }
@@ -207,7 +207,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             {
                 // Masked use the same gate as scrap, with their own on/off and first-crash
                 // options.
-                if (!noWeather && !ConfigHandler.shouldSpawnMaskedOnFirstCrash.Value)
+                if (!oxydeUnlocked && !ConfigHandler.shouldSpawnMaskedOnFirstCrash.Value)
                     return;
 
                 SpawnMasked(targetPos);
