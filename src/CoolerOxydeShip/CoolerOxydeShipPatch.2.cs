@@ -91,14 +91,14 @@ namespace CoolerOxydeShip
                 }
 
 
-                var ultimateShipPos = __instance.transform.position;
+                var targetPos = __instance.transform.position;
 
-                if (__instance.IsServer) TargetPositions[__instance] = ultimateShipPos;
+                if (__instance.IsServer) TargetPositions[__instance] = targetPos;
 
                 if (__instance.IsServer)
                     OxydeShipNetwork.SendShipPosition(
                         __instance.NetworkObjectId,
-                        ultimateShipPos);
+                        targetPos);
                 // This runs on every peer, so the ship is parked far away everywhere until the
                 // server's coroutine moves it back. The real landing spot travels through
                 // SendShipPosition and TargetPositions.
@@ -110,12 +110,12 @@ namespace CoolerOxydeShip
                 // The wait is a point between shipWaitTimeMin and shipWaitTimeMax, from the draw
                 // after the despawn roll when that ran. For example, min 30, max 90 and a draw of
                 // 0.25 give 45.
-                __instance.StartCoroutine(__instance.WaitToDoYourThing(ultimateShipPos,
+                __instance.StartCoroutine(__instance.WaitToDoYourThing(targetPos,
                     Mathf.Lerp(
                         ConfigHandler.shipWaitTimeMin.Value,
                         ConfigHandler.shipWaitTimeMax.Value, (float)random.NextDouble())));
 
-                Logger.LogDebug($"Ship spawned at {ultimateShipPos}");
+                Logger.LogDebug($"Ship spawned at {targetPos}");
 
 
                 return false;
@@ -347,8 +347,8 @@ namespace CoolerOxydeShip
                         spawnPos = hit.point;
 
                     var obj = Instantiate(maskedType.enemyPrefab, spawnPos, Quaternion.identity);
-                    var no = obj.GetComponent<NetworkObject>();
-                    if (no == null)
+                    var netObject = obj.GetComponent<NetworkObject>();
+                    if (netObject == null)
                     {
                         Logger.LogWarning("Masked prefab has no NetworkObject??");
 
@@ -358,7 +358,7 @@ namespace CoolerOxydeShip
                     {
                         // True here is destroyWithScene, so these Masked go away when the scene
                         // unloads.
-                        no.Spawn(true);
+                        netObject.Spawn(true);
                     }
                 }
             }
@@ -780,8 +780,8 @@ namespace CoolerOxydeShip
                 }
 
                 merchant.merchantAnimator.SetTrigger("purchase");
-                var spd = merchant.merchantAnimator.speed;
-                yield return new WaitForSeconds(merchant.PurchaseAnimation.length / spd);
+                var animSpeed = merchant.merchantAnimator.speed;
+                yield return new WaitForSeconds(merchant.PurchaseAnimation.length / animSpeed);
                 foreach (var key in itemsOnSale.Keys)
                 {
                     if (key != null) key.grabbable = true;

@@ -164,18 +164,18 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             
             // The spawn position is captured before the ship is moved away, because it is the real
             // crash target.
-            Vector3 thisTargetDestination = __instance.transform.position;
+            Vector3 targetPos = __instance.transform.position;
 
             if (__instance.IsServer)
             {
                 // Server-side record keyed by ship instance, read back in the OnImpact postfix to
                 // centre loot and Masked on the target. The postfix removes the entry as it reads
                 // it.
-                TargetPositions[__instance] = thisTargetDestination;
+                TargetPositions[__instance] = targetPos;
 
                 // Sends the target to clients before the move below, so the tablet patch can
                 // measure distance to the real site instead of the parked position.
-                OxydeShipNetwork.SendShipPosition(__instance.NetworkObjectId, thisTargetDestination);
+                OxydeShipNetwork.SendShipPosition(__instance.NetworkObjectId, targetPos);
             }
             
             // Parks the ship far off the map on every peer until the delayed crash coroutine runs.
@@ -190,8 +190,8 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             // The delay is a lerp between the min and max wait times using the generator's next
             // draw, after the despawn roll when that ran. With defaults 180 and 360 and a roll of
             // 0.5, it waits 270 s.
-            __instance.StartCoroutine(__instance.WaitToDoYourThing(thisTargetDestination, Mathf.Lerp(ConfigHandler.shipWaitTimeMin.Value, ConfigHandler.shipWaitTimeMax.Value, (float)random.NextDouble())));
-            Logger.LogDebug($"Ship spawned at {thisTargetDestination}");
+            __instance.StartCoroutine(__instance.WaitToDoYourThing(targetPos, Mathf.Lerp(ConfigHandler.shipWaitTimeMin.Value, ConfigHandler.shipWaitTimeMax.Value, (float)random.NextDouble())));
+            Logger.LogDebug($"Ship spawned at {targetPos}");
 
             return false;
         }
@@ -207,25 +207,25 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             // them.
             if (!__instance.IsServer) return;
 
-            Vector3 thisSpawnPosition = __instance.transform.position;
+            Vector3 crashedPos = __instance.transform.position;
             
-            Vector3 thisTargetDestination;
+            Vector3 targetPos;
 
             // Uses the stored spawn target rather than the current transform, so drops surround
             // the intended site.
             if (TargetPositions.Remove(__instance, out var storedTarget))
             {
-                thisTargetDestination = storedTarget;
+                targetPos = storedTarget;
             }
             else
             {
                 // fallback in case something weird happens
-                thisTargetDestination = thisSpawnPosition;
+                targetPos = crashedPos;
             }
             
 
-            Logger.LogDebug($"Ship crashed at {thisSpawnPosition}");
-            Logger.LogDebug($"Ship target was {thisTargetDestination}");
+            Logger.LogDebug($"Ship crashed at {crashedPos}");
+            Logger.LogDebug($"Ship target was {targetPos}");
 
 
             bool oxydeUnlocked = false;
@@ -244,10 +244,10 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 // it always spawns while shouldSpawnScrap is on.
                 if (!oxydeUnlocked && ConfigHandler.shouldSpawnScrapOnFirstCrash.Value)
                 {
-                    SpawnLevelScrap(thisTargetDestination);
+                    SpawnLevelScrap(targetPos);
                 } else if (oxydeUnlocked)
                 {
-                    SpawnLevelScrap(thisTargetDestination);
+                    SpawnLevelScrap(targetPos);
                 }
             }
             
@@ -255,10 +255,10 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             {
                 if (!oxydeUnlocked && ConfigHandler.shouldSpawnMaskedOnFirstCrash.Value)
                 {
-                    SpawnMasked(thisTargetDestination);
+                    SpawnMasked(targetPos);
                 } else if (oxydeUnlocked)
                 {
-                    SpawnMasked(thisTargetDestination);
+                    SpawnMasked(targetPos);
                 }
             }
         }
@@ -270,9 +270,9 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
         /// </summary>
         public static void StopAlarm(OxydeCrashingShip shipRef)
         {
-            var thisAudioSources = shipRef.GetComponentsInChildren<AudioSource>(true);
+            var audioSources = shipRef.GetComponentsInChildren<AudioSource>(true);
 
-            foreach (var src in thisAudioSources)
+            foreach (var src in audioSources)
             {
                 if (src.name != "ShipAlarm") continue;
                 src.Stop();
@@ -362,8 +362,8 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                     continue;
                 }
 
-                NetworkObject nob = grabbable.NetworkObject;
-                if (nob == null)
+                NetworkObject netObj = grabbable.NetworkObject;
+                if (netObj == null)
                 {
                     Logger.LogWarning("Ship spawned " + scrapItem.name + ", but it has no NetworkObject so its being killed");
                     UnityEngine.Object.Destroy(scrapObj);
@@ -372,7 +372,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
 
                 // Must be spawned before the RPC below, because the NetworkBehaviourReference
                 // needs a spawned object.
-                nob.Spawn();
+                netObj.Spawn();
 
                 // Value is a lerp of the item's range times the level and config multipliers,
                 // truncated. For example, min 40, max 80, roll 0.5, level 1.0 and config 1.5 give
