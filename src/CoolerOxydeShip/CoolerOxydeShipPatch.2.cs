@@ -616,12 +616,12 @@ namespace CoolerOxydeShip
                     __instance.targetPlayer.transform.position);
 
                 // The distance is between the new target and the current target. When it is beyond
-                // the limit, the kill RPC is skipped and this client switches to behaviour state
-                // 2.
+                // the limit, the kill RPC is skipped and this client switches to the EnteringHole
+                // state.
                 if (dist <= limit)
                     return true;
 
-                __instance.SwitchToBehaviourStateOnLocalClient(2);
+                __instance.SwitchToBehaviourStateOnLocalClient((int)RabbitMagician.RabbitMagicianState.EnteringHole);
                 return false;
             }
         }

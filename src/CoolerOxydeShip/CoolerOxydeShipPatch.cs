@@ -228,7 +228,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 source.Stop();
                 source.mute = true;
                 source.enabled = false;
-                Logger.LogInfo($"Ship alarm muted!");
+                Logger.LogInfo("Ship alarm muted!");
             }
         }
 
@@ -277,7 +277,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             System.Random random = new System.Random(StartOfRound.Instance.randomMapSeed);
             // The upper bound of Next is exclusive, so the +1 makes scrapMax reachable. For
             // example, min 3 and max 5 gives 3, 4 or 5 items.
-            int amount = random.Next(ConfigHandler.scrapMin.Value, (ConfigHandler.scrapMax.Value + 1));
+            int amount = random.Next(ConfigHandler.scrapMin.Value, ConfigHandler.scrapMax.Value + 1);
             Logger.LogDebug($"Ship spawning {amount} scrap.");
             
             for (int i = 0; i < amount; i++)
@@ -370,7 +370,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
 
             if (maskedEnemy == null)
             {
-                Logger.LogWarning($"Could not find Masked EnemyType??");
+                Logger.LogWarning("Could not find Masked EnemyType??");
                 return;
             }
             
@@ -413,7 +413,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
                 NetworkObject netObject = maskedObject.GetComponent<NetworkObject>();
                 if (netObject == null)
                 {
-                    Logger.LogWarning($"Masked prefab has no NetworkObject??");
+                    Logger.LogWarning("Masked prefab has no NetworkObject??");
                     UnityEngine.Object.Destroy(maskedObject);
                     continue;
                 }
@@ -472,7 +472,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             }
             else
             {
-                Logger.LogDebug($"Oxyde Tablet was picked up, but no ship was found nearby :c");
+                Logger.LogDebug("Oxyde Tablet was picked up, but no ship was found nearby :c");
             }
         }
     }
@@ -656,7 +656,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
             // multiplies the tip by 10, and a divisor of 1 makes it 0.
             float divisor = ConfigHandler.maxTipDivisor.Value;
             
-            __result *= ((divisor - 1f) / (0.3f - 0f));
+            __result *= (divisor - 1f) / 0.3f;
         }
     }
 
@@ -932,7 +932,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
 
             if (ActiveCompactors.Contains(__instance))
             {
-                Logger.LogWarning($"Blocked a duplicate compactor attempt");
+                Logger.LogWarning("Blocked a duplicate compactor attempt");
                 __result = Break();
                 return false;
             }

@@ -404,7 +404,7 @@ public class CoolerOxydeShipPatch : BaseUnityPlugin
 
             if (maskedEnemyType == null)
             {
-                Logger.LogWarning($"Could not find Masked EnemyType??");
+                Logger.LogWarning("Could not find Masked EnemyType??");
                 return;
             }
 
