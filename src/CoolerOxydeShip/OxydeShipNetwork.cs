@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Logging;
 using CodeRebirth.src.Content.Maps;
 using Dawn.Utils;
-using GameNetcodeStuff;
 using LethalNetworkAPI;
 using Unity.Netcode;
 using UnityEngine;

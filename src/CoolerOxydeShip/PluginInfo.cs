@@ -1,9 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
-
 namespace CoolerOxydeShip;
 
 internal class PluginInfo

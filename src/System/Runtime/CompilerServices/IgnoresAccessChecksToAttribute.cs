@@ -1,7 +1,3 @@
-using System;
-using System.Runtime.CompilerServices;
-using Unity.Netcode;
-
 namespace System.Runtime.CompilerServices
 {
     /// <summary>
